@@ -11,12 +11,12 @@ namespace Bleeps;
 /// Bleeps - the chat for radio amateurs. Sends through the radio's soundcard and CAT/PTT port,
 /// receives through the soundcard line input, with a waterfall panel.
 /// </summary>
-sealed class MainForm : Form
+sealed partial class MainForm : Form
 {
     public const string Version = "v1.0.21";
 
     private readonly AppSettings _settings;
-    private List<FrequencyEntry> _freqs;
+    private List<BleepsFrequencies.Entry> _freqs;
 
     private readonly ComboBox _band;
     private readonly Label _dial, _mode, _sat;
@@ -151,7 +151,7 @@ sealed class MainForm : Form
             "or type one in MHz (14.071) or a band (20m) and press Enter.");
         _tips.SetToolTip(_dial, "The dial frequency of the radio. Red: the radio does not answer.");
 
-        _band.SelectionChangeCommitted += (_, _) => { if (_band.SelectedItem is FrequencyEntry f) Tune(f.MHz); };
+        _band.SelectionChangeCommitted += (_, _) => { if (_band.SelectedItem is BleepsFrequencies.Entry f) Tune(f.MHz); };
         _band.KeyDown  += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; TuneTyped(_band.Text); } };
         _band.DropDown += (_, _) => FillBandList();
 
@@ -299,14 +299,14 @@ sealed class MainForm : Form
         bool configured = RigConfig.Load(_settings).Model != 0;         // Hamlib: "None" = no CAT
         bool known      = s.Connected && s.Hz > 0;
 
-        _dial.Text = known ? Bands.FormatDial(s.Hz) : configured ? "-- . --- ---" : "no CAT";
+        _dial.Text = known ? BleepsFrequencies.FormatDial(s.Hz) : configured ? "-- . --- ---" : "no CAT";
         _dial.BackColor = !configured || s.Connected ? Color.Black : Color.FromArgb(150, 0, 0);
         _mode.Text = s.Connected ? (s.Sat ? "TX " : "") + s.Mode : "";
         _sat.Visible = s.Connected && s.Sat;
-        if (_sat.Visible) _sat.Text = "SAT\nRX " + (s.RxHz > 0 ? Bands.FormatDial(s.RxHz) : "...");
+        if (_sat.Visible) _sat.Text = "SAT\nRX " + (s.RxHz > 0 ? BleepsFrequencies.FormatDial(s.RxHz) : "...");
         _stRig.Text = configured ? _rig?.Describe() + ": " + s.Status : s.Status;
 
-        if (known) { if (!_band.DroppedDown && !_band.Focused) _band.Text = Bands.Of(s.Hz); HighlightBand(Bands.Of(s.Hz)); }
+        if (known) { if (!_band.DroppedDown && !_band.Focused) _band.Text = BleepsFrequencies.BandOf(s.Hz); HighlightBand(BleepsFrequencies.BandOf(s.Hz)); }
         else HighlightBand("");
     }
 
@@ -315,32 +315,32 @@ sealed class MainForm : Form
         if (_tx.IsRunning) { _panel.SetStatus("Not while sending"); return; }
         if (_rig == null || RigConfig.Load(_settings).Model == 0)
         {
-            _panel.SetStatus("No radio (CAT) set: tune to " + Bands.FormatMHz(mhz) + " MHz by hand");
+            _panel.SetStatus("No radio (CAT) set: tune to " + BleepsFrequencies.FormatMHz(mhz) + " MHz by hand");
             return;
         }
         if (_rigState.Sat)
         {
-            _panel.SetStatus("Satellite mode: Bleeps does not tune - set the uplink (SUB) to " + Bands.FormatMHz(mhz) + " MHz on the radio");
+            _panel.SetStatus("Satellite mode: Bleeps does not tune - set the uplink (SUB) to " + BleepsFrequencies.FormatMHz(mhz) + " MHz on the radio");
             return;
         }
         _rig.SetFrequency(mhz * 1e6);
-        _panel.SetStatus($"Tuning to {Bands.FormatMHz(mhz)} MHz ({Bands.Of(mhz * 1e6)})");
+        _panel.SetStatus($"Tuning to {BleepsFrequencies.FormatMHz(mhz)} MHz ({BleepsFrequencies.BandOf(mhz * 1e6)})");
     }
 
     private void TuneTyped(string text)
     {
         text = text.Trim();
-        FrequencyEntry? f = _freqs.FirstOrDefault(x => x.Band.Equals(text, StringComparison.OrdinalIgnoreCase) ||
+        BleepsFrequencies.Entry? f = _freqs.FirstOrDefault(x => x.Band.Equals(text, StringComparison.OrdinalIgnoreCase) ||
                                                        x.Band.Equals(text + "m", StringComparison.OrdinalIgnoreCase));
         if (f != null) { Tune(f.MHz); return; }
-        if (Bands.TryParseMHz(text, out double mhz)) { Tune(mhz); return; }
+        if (BleepsFrequencies.TryParseMHz(text, out double mhz)) { Tune(mhz); return; }
         _panel.SetStatus("Type a frequency in MHz (14.071) or a band (20m)");
     }
 
     private void FillBandList()
     {
         _band.Items.Clear();
-        foreach (FrequencyEntry f in _freqs) _band.Items.Add(f);
+        foreach (BleepsFrequencies.Entry f in _freqs) _band.Items.Add(f);
         _band.DropDownWidth = Math.Max(_band.Width, LogicalToDeviceUnits(260));
     }
 
@@ -351,7 +351,7 @@ sealed class MainForm : Form
         foreach (Control c in _bandButtons.Controls) c.Dispose();
         _bandButtons.Controls.Clear();
 
-        foreach (var group in _freqs.GroupBy(f => f.Band).OrderBy(g => Bands.Order(g.Key)))
+        foreach (var group in _freqs.GroupBy(f => f.Band).OrderBy(g => BleepsFrequencies.Order(g.Key)))
         {
             var entries = group.OrderBy(f => f.MHz).ToList();
             var b = new Button
@@ -367,17 +367,17 @@ sealed class MainForm : Form
             {
                 if (entries.Count == 1) { Tune(entries[0].MHz); return; }
                 var menu = new ContextMenuStrip();
-                foreach (FrequencyEntry f in entries)
-                    menu.Items.Add(Bands.FormatMHz(f.MHz) + "  " + f.Description, null, (_, _) => Tune(f.MHz));
+                foreach (BleepsFrequencies.Entry f in entries)
+                    menu.Items.Add(BleepsFrequencies.FormatMHz(f.MHz) + "  " + f.Note, null, (_, _) => Tune(f.MHz));
                 menu.Show(b, new Point(0, b.Height));
             };
 
-            _tips.SetToolTip(b, string.Join("\n", entries.Select(f => Bands.FormatMHz(f.MHz) + " MHz  " + f.Description)));
+            _tips.SetToolTip(b, string.Join("\n", entries.Select(f => BleepsFrequencies.FormatMHz(f.MHz) + " MHz  " + f.Note)));
             _bandButtons.Controls.Add(b);
         }
 
         _bandButtons.ResumeLayout();
-        HighlightBand(_rigState.Connected ? Bands.Of(_rigState.Hz) : "");
+        HighlightBand(_rigState.Connected ? BleepsFrequencies.BandOf(_rigState.Hz) : "");
     }
 
     private void HighlightBand(string band)

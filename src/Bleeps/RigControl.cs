@@ -405,6 +405,8 @@ public sealed class RigControl : IDisposable {
 			Conf(_rig, "timeout", "3000");
 			Conf(_rig, "retry", "2");
 		}
+		// PTT on CAT is keyed by command: a backend such as the Dummy rig has no PTT until told so.
+		if(_cfg.Ptt == "CAT") Conf(_rig, "ptt_type", "RIG");
 		// Without its own PTT port, PTT goes on the CAT port.
 		if(_cfg.Ptt is "RTS" or "DTR") { Conf(_rig, "ptt_type", _cfg.Ptt); string pp = _cfg.PttPort.Trim().Length > 0 ? _cfg.PttPort : _cfg.Port; if(pp.Trim().Length > 0) Conf(_rig, "ptt_pathname", PortPath(pp)); }
 		var sw = System.Diagnostics.Stopwatch.StartNew();

@@ -60,6 +60,10 @@ namespace ShackAssistant.Helpers
         // instead would ask the radio for a 0 Hz filter.
         public const int RIG_PASSBAND_NOCHANGE = -1;
 
+        // Hamlib's RIG_MODE_* bits, in the order RigControl.ModeName lists them.
+        public const ulong RIG_MODE_USB = 1UL << 2;
+        public const ulong RIG_MODE_PKTUSB = 1UL << 11;
+
         // The rig_get_func 'func' bit for satellite mode.
         public const ulong RIG_FUNC_SATMODE = 1UL << 26;
 

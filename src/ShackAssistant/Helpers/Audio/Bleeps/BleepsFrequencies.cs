@@ -12,7 +12,11 @@ public static class BleepsFrequencies
     /// <summary>
     /// MHz is in megahertz, while BandOf and FormatDial take hertz.
     /// </summary>
-    public sealed record Entry(string Band, double MHz, string Note);
+    public sealed record Entry(string Band, double MHz, string Note)
+    {
+        /// <summary>As the band list shows it.</summary>
+        public override string ToString() => $"{Band,-5} {FormatMHz(MHz)}  {Note}";
+    }
 
     /// <summary>Calling and beacon frequencies.</summary>
     public static readonly IReadOnlyList<Entry> All = new Entry[]
@@ -80,5 +84,19 @@ public static class BleepsFrequencies
         long mhz = v / 1000000, khz = (v % 1000000) / 1000, rest = v % 1000;
         // The invariant culture keeps '.' as the separator whatever the user's locale.
         return string.Create(CultureInfo.InvariantCulture, $"{mhz}.{khz:000} {rest:000}");
+    }
+
+    /// <summary>MHz as typed and shown: 14.071, or 10.1435 where the kHz have a fraction.</summary>
+    public static string FormatMHz(double mhz) => mhz.ToString("0.000###", CultureInfo.InvariantCulture);
+
+    /// <summary>A frequency typed in MHz, with a point or a comma; false for anything else.</summary>
+    public static bool TryParseMHz(string text, out double mhz)
+        => double.TryParse(text.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out mhz) && mhz > 0;
+
+    /// <summary>Sort key of a band, lowest frequency first; bands not in the table go last.</summary>
+    public static int Order(string band)
+    {
+        int i = Array.FindIndex(Bands, b => b.Band.Equals(band, StringComparison.OrdinalIgnoreCase));
+        return i < 0 ? int.MaxValue : i;
     }
 }

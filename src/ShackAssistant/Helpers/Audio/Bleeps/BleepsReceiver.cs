@@ -130,7 +130,7 @@ public sealed class BleepsReceiver : IAudioHistory
         // The snapshot is only taken when new data symbols were confirmed or the decoder is
         // finishing. This avoids rebuilding text every step.
         int confirmed = m.Decoder.DataSymbols; m.Decoder.Work(final);
-        bool finalising = m.Decoder.Now is BleepsDecoder.State.Decoded or BleepsDecoder.State.Done;
+        bool finalising = m.Decoder.Now is BleepsDecoder.State.Failed or BleepsDecoder.State.Done;
         if (m.Decoder.DataSymbols == confirmed && !finalising) return;
         var snap = m.Decoder.Snapshot();
         if (snap != null) { m.Call = snap.Call; m.Text = snap.Text; m.Complete = snap.Complete; }
@@ -145,7 +145,7 @@ public sealed class BleepsReceiver : IAudioHistory
         // Late messages need three confirmed symbols and readable text before showing. Early ones
         // need only a call.
         if (!m.Shown) m.Shown = m.Late ? m.Decoder.Confirmed >= 3 && Readable(m.Text) : m.Call != null;
-        if (m.Decoder.Now is BleepsDecoder.State.Decoded or BleepsDecoder.State.Done) m.Finished = true;
+        if (m.Decoder.Now is BleepsDecoder.State.Failed or BleepsDecoder.State.Done) m.Finished = true;
         }
 
     /// <summary>
@@ -266,7 +266,7 @@ public sealed class BleepsReceiver : IAudioHistory
                 if (!peak) continue;
                 long start = f * se.Hop; double fhz = b * se.BinHz + se.BinHz / 2;
                 if (Busy(se.Sp, fhz, start, late)) continue;
-                lock (_sync) _all.Add(new Message { Decoder = new BleepsDecoder(start, fhz, late, 0.25, Math.Max(4, se.BinHz * 0.7), Sp: se.Sp) });
+                lock (_sync) _all.Add(new Message { Decoder = new BleepsDecoder(start, fhz, late, 0.25, Math.Max(4, se.BinHz * 0.7), speed: se.Sp) });
                 }
             // The search position moves on so each start frame is searched once per kind.
             if (late) se.SearchedLate = last + 1; else se.SearchedStart = last + 1;
