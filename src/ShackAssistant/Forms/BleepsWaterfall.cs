@@ -20,8 +20,6 @@ internal sealed class BleepsWaterfall
     private volatile SpectrumAnalyzer _sa;
     private SpectrumTap _tap;
     private long _next;                         // the sample count the next row's frame ends at
-    private float _noise = float.NaN;           // the smoothed noise floor, dB
-    private float[] _sort = [];
     private volatile bool _active;
 
     /// <summary>The waterfall's display controls, to dock beside it.</summary>
@@ -73,7 +71,6 @@ internal sealed class BleepsWaterfall
         _sa = new SpectrumAnalyzer(Rate, FftSize, 1, 2);
         _tap = new SpectrumTap(_sa, FftSize, 2);
         _next = 0;
-        _noise = float.NaN;
     }
 
     /// <summary>Paused, samples are dropped, so on resuming the picture goes on from there.</summary>
@@ -85,31 +82,19 @@ internal sealed class BleepsWaterfall
         if (!_active) return;
         long total = _sa.Total;
         if (total - _next > MaxBehind) _next = total;
-        int first = _tap.HzToBin(_panel.MinHz);
         _tap.LastBin = _tap.HzToBin(_panel.MaxHz) + 1;
         for (; _next <= total; _next += Hop)
         {
             float[]? db = _tap.FrameEndingAt(_next);
-            if (db == null) continue;           // the first frames, before a whole window is in
-
-            // The colour scale follows the noise floor (the median bin in view), so the picture
-            // needs no setting-up for each sound card and level.
-            int n = _tap.LastBin - first;
-            if (_sort.Length != n) _sort = new float[n];
-            Array.Copy(db, first, _sort, 0, n);
-            Array.Sort(_sort);
-            _noise = float.IsNaN(_noise) ? _sort[n / 2] : _noise + (_sort[n / 2] - _noise) * 0.05f;
-
-            _panel.AddRow(db, _tap.HzPerBin);
-            Apply();
+            if (db != null) _panel.AddRow(db, _tap.HzPerBin);   // none before a whole window is in
         }
     }
 
-    /// <summary>Brightness moves the floor by up to 20 dB either way from 10 dB under the noise;
-    /// contrast sets the span from 100 dB down to 20 dB.</summary>
+    /// <summary>Brightness lowers the floor (black) from -30 to -110 dB; contrast sets the span
+    /// from 100 dB down to 20 dB.</summary>
     private void Apply()
     {
-        _panel.FloorDb = (float.IsNaN(_noise) ? -120 : _noise) + 10 - _bright.Value * 0.4f;
+        _panel.FloorDb = -30 - _bright.Value * 0.8f;
         _panel.RangeDb = 100 - _contrast.Value * 0.8f;
     }
 }
