@@ -36,7 +36,7 @@ public class SoundTests
         float[] samples = BleepsModem.Modulate(BleepsCode.Encode("PA0TST", "hello on the air", BleepsSpeed.Fast), 1000, 0.9, BleepsSpeed.Fast);
         short[] pcm = samples.Select(v => (short)(v * 32767)).ToArray();
 
-        var tx = new TxPlayer();
+        var tx = new TxPlayer { Volume = 0.5 };                      // the TX drive, -6 dB
         var pttAt = new List<(bool On, long Bytes)>();
         var done = new BlockingCollection<string?>();
         tx.Finished += why => done.Add(why);
@@ -44,6 +44,7 @@ public class SoundTests
         Assert.True(done.TryTake(out string? why, 30000));
         Assert.Null(why);
         Assert.Equal(new[] { (true, 0L), (false, pcm.Length * 2L) }, pttAt);
+        Assert.InRange(ReadWav(wav).Max(), 0.44, 0.46);
         var found = BleepsModem.Receive(ReadWav(wav), 0, 1000, speed: BleepsSpeed.Fast);
         Assert.Equal(("PA0TST", "hello on the air", true), (found?.Message.Call, found?.Message.Text, found?.Message.Complete));
 

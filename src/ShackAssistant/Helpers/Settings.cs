@@ -51,7 +51,7 @@ namespace ShackAssistant.Helpers
                     if (line.StartsWith('[') && line.EndsWith(']')) section = line[1..^1].Trim();
                     else
                     {
-                        int eq = line.LastIndexOf('=');
+                        int eq = line.IndexOf('=');
                         // Splits at the first '=', so "url = a=b" keeps "a=b" as the value. Lines
                         // without '=' or with an empty key are dropped, and a repeated key keeps
                         // its last value.
