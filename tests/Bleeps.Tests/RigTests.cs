@@ -40,4 +40,28 @@ public class RigTests
         Assert.True(Wait(() => rig.State.Status.Contains("does not know model 987654")));
         Assert.False(rig.State.Connected);
     }
+
+    [Fact]
+    public void ABandButtonTunesTheDummyRigAndTheDialShowsIt()
+    {
+        TestEnv.Init();
+        Instance.Parse(["--rig", "TUNE"]);
+        try
+        {
+            var s = new AppSettings();
+            s.Set("station", "callsign", "PA0TST");
+            s.Set("radio", "model", HamlibNative.ModelDummy);
+            s.Save();
+            using var form = new MainForm();
+            form.Show();
+            var labels = StartTests.All(form).OfType<Label>().ToList();
+            TestEnv.Pump(10000, () => labels.Any(l => l.Text == "FM"));              // the Dummy rig answers
+            StartTests.All(form).OfType<Button>().Single(b => b.Text == "40m").PerformClick();
+            TestEnv.Pump(10000, () => labels.Any(l => l.Text == "7.051 000"));
+            Assert.Contains(labels, l => l.Text == "7.051 000");
+            Assert.Contains(labels, l => l.Text == "PKTUSB");
+            form.Close();
+        }
+        finally { Instance.Parse([]); }
+    }
 }

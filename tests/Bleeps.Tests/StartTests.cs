@@ -7,7 +7,7 @@ namespace Bleeps.Tests;
 
 public class StartTests
 {
-    static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+    internal static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
     static TrackBar Drive(Form f) => All(f).OfType<TrackBar>().Single(t => t.Maximum == 450);
     static ToolStripItem Item(Form f, string text) =>
         f.MainMenuStrip.Items.Cast<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.Cast<ToolStripItem>()).Single(i => i.Text == text);
@@ -62,6 +62,8 @@ public class StartTests
                 Assert.Equal("Bleeps " + MainForm.Version + " - TESTRIG", form.Text);
                 var bands = All(form).OfType<Button>().Select(b => b.Tag).OfType<string>().ToList();
                 Assert.Equal(BleepsFrequencies.All.Select(f => f.Band), bands);
+                All(form).OfType<Button>().Single(b => b.Text == "20m").PerformClick();
+                Assert.Contains(All(form).OfType<Label>(), l => l.Text == "No radio (CAT) set: tune to 14.071 MHz by hand");
                 Drive(form).Value = 250;                                  // -20 dB
                 form.Bounds = bounds;
                 Item(form, "E&xit").PerformClick();
