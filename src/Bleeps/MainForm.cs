@@ -25,6 +25,7 @@ sealed partial class MainForm : Form
     private readonly WaterfallPanel _waterfall;
     private readonly TrackBar _drive;
     private readonly ToolTip _tips;
+    private Font? _boldFont;                           // the highlighted band button's
 
     private readonly ToolStripStatusLabel _stRig = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
     private readonly ToolStripStatusLabel _stAudio = new() { AutoSize = false, Width = 130 };
@@ -348,7 +349,7 @@ sealed partial class MainForm : Form
     private void BuildBandButtons()
     {
         _bandButtons.SuspendLayout();
-        foreach (Control c in _bandButtons.Controls) c.Dispose();
+        foreach (Control c in _bandButtons.Controls.Cast<Control>().ToList()) c.Dispose();
         _bandButtons.Controls.Clear();
 
         foreach (var group in _freqs.GroupBy(f => f.Band).OrderBy(g => BleepsFrequencies.Order(g.Key)))
@@ -369,6 +370,7 @@ sealed partial class MainForm : Form
                 var menu = new ContextMenuStrip();
                 foreach (BleepsFrequencies.Entry f in entries)
                     menu.Items.Add(BleepsFrequencies.FormatMHz(f.MHz) + "  " + f.Note, null, (_, _) => Tune(f.MHz));
+                menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
                 menu.Show(b, new Point(0, b.Height));
             };
 
@@ -387,7 +389,7 @@ sealed partial class MainForm : Form
             bool on = c.Tag as string == band;
             c.BackColor = on ? Color.FromArgb(255, 200, 60) : SystemColors.Control;
             c.ForeColor = on ? Color.Black : SystemColors.ControlText;
-            c.Font      = new Font(Font, on ? FontStyle.Bold : FontStyle.Regular);
+            c.Font      = on ? _boldFont ??= new Font(Font, FontStyle.Bold) : Font;
         }
     }
 
@@ -404,7 +406,7 @@ sealed partial class MainForm : Form
             int card = Math.Clamp(_settings.GetInt("audio", "input"), 0, WaveIn.Devices().Count - 1);
             _capture = new WaveIn(card);
             _capture.SamplesAvailable += OnSamples;
-            _capture.Failed += m => BeginInvoke( new Action(() => _stAudio.Text = "Audio: " + m));
+            _capture.Failed += m => BeginInvoke( new Action(() => { _capture?.Dispose(); _capture = null; _stAudio.Text = "Audio: " + m; }));
             _capture.Start();
         }
         catch (Exception ex)

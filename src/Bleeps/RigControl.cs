@@ -57,18 +57,22 @@ public sealed class RigControl : IDisposable {
 		// No thread means Start did not open anything; PTT cannot be switched.
 		if(_thread == null) return false;
 		bool ok = false;
+		int step = 0;	// 1: the command has begun, 2: the caller gave up waiting
 		using var done = new ManualResetEventSlim();
 		if(!_queue.TryAdd(() => {
 			try {
+				// A keying given up on is not done later: the caller would never unkey it.
+				if(Interlocked.CompareExchange(ref step, 1, 0) == 2 && on) return;
 				if(_rig == IntPtr.Zero) return;
 				int e = HamlibNative.rig_set_ptt(_rig, HamlibNative.RIG_VFO_CURR, on ? 1 : 0);
 				ok = e == 0;
 				if(ok) _pttOn = on; else Log.Warn("PTT " + (on ? "on" : "off") + ": " + HamlibNative.ErrorText(e));
 			} finally { try { done.Set(); } catch(ObjectDisposedException) { } }
 		})) return false;
-		// If the 3 s pass first, the command can still run later against a disposed event; the
-		// ObjectDisposedException catch above covers that. ok then stays false.
-		done.Wait(3000);
+		// If the 3 s pass before the command begins, it keys nothing (an unkey still runs, against a
+		// disposed event, which the catch above covers) and ok stays false; one already begun is
+		// waited for.
+		if(!done.Wait(3000) && Interlocked.CompareExchange(ref step, 2, 0) == 1) done.Wait();
 		return ok;
 	}
 
@@ -101,6 +105,7 @@ public sealed class RigControl : IDisposable {
 		// released instead of waiting out its 3 s.
 		while(_queue.TryTake(out var act)) { try { act(); } catch { } }
 		Close();
+		_queue.Dispose();
 	}
 
 	// Hamlib's satellite-mode function flag, read with rig_get_func
@@ -462,8 +467,9 @@ public sealed class RigControl : IDisposable {
 	public void Dispose() {
 		_stop = true;
 		var t = _thread; _thread = null;
-		// Before it exits, the loop drains the queue and closes the rig, unkeying first.
+		// Before it exits, the loop drains the queue, closes the rig, unkeying first, and disposes
+		// the queue; a loop still in a slow open after the 4 s does so once the open returns.
 		try { t?.Join(4000); } catch { }
-		_queue.Dispose();
+		if(t == null) _queue.Dispose();
 	}
 }

@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using ShackAssistant.Helpers;
 using ShackAssistant.Helpers.Audio.Bleeps;
 using Xunit;
@@ -63,5 +66,93 @@ public class RigTests
             form.Close();
         }
         finally { Instance.Parse([]); }
+    }
+
+    [Fact]
+    public void AKeyingGivenUpWhileTheHamlibThreadIsBusyDoesNotKeyLater()
+    {
+        TestEnv.Init();
+        using var daemon = new Rigctld();
+        using var rig = daemon.Rig(3500);
+        Assert.False(rig.SetPtt(true));             // the Hamlib thread is held past the 3 s
+        Thread.Sleep(1500);
+        Assert.Equal("0", daemon.Ask("t"));
+    }
+
+    [Fact]
+    public void DisposedWhileTheHamlibThreadIsBusyTheRigIsClosedLater()
+    {
+        TestEnv.Init();
+        using var daemon = new Rigctld();
+        daemon.Rig(5000).Dispose();                 // gives up on the loop after 4 s
+        Assert.True(Wait(() => daemon.Closed));
+    }
+
+    /// <summary>rigctld on the Dummy rig, reached through a relay that tells when the program's
+    /// latest connection closes. Hamlib's reads break off when a signal of Mono's comes in, so an
+    /// open can fail and be tried again.</summary>
+    sealed class Rigctld : IDisposable
+    {
+        readonly Process _daemon;
+        readonly TcpListener _relay = new(IPAddress.Loopback, 0);
+        readonly int _port;
+        public volatile bool Closed;
+
+        public Rigctld()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start(); _port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            _daemon = Process.Start(new ProcessStartInfo("rigctld", $"-m 1 -P RIG -T 127.0.0.1 -t {_port}") { UseShellExecute = false })!;
+            _relay.Start();
+            new Thread(Relay) { IsBackground = true }.Start();
+        }
+
+        /// <summary>A started RigControl on this daemon whose Hamlib thread is held for the given
+        /// time by its first report of an open radio, in the open.</summary>
+        public RigControl Rig(int holdMs)
+        {
+            var rig = new RigControl(new RigConfig { Model = HamlibNative.ModelNetRigCtl, Port = "127.0.0.1:" + ((IPEndPoint)_relay.LocalEndpoint).Port, Ptt = "CAT" });
+            var held = new ManualResetEventSlim();
+            rig.StateChanged += s => { if (s.Connected && !held.IsSet) { held.Set(); Thread.Sleep(holdMs); } };
+            rig.Start();
+            Assert.True(held.Wait(20000));
+            return rig;
+        }
+
+        void Relay()
+        {
+            try
+            {
+                while (true)
+                {
+                    var client = _relay.AcceptTcpClient();
+                    Closed = false;
+                    var daemon = Connect();
+                    new Thread(() => { try { daemon.GetStream().CopyTo(client.GetStream()); } catch (IOException) { } }) { IsBackground = true }.Start();
+                    new Thread(() => { try { client.GetStream().CopyTo(daemon.GetStream()); } catch (IOException) { } Closed = true; daemon.Close(); }) { IsBackground = true }.Start();
+                }
+            }
+            catch (SocketException) { }     // stopped
+        }
+
+        TcpClient Connect()
+        {
+            for (int i = 0; ; i++)
+                try { return new TcpClient("127.0.0.1", _port); }
+                catch (SocketException) when (i < 100) { Thread.Sleep(50); }
+        }
+
+        /// <summary>One command straight to rigctld, and the first line of its answer.</summary>
+        public string? Ask(string command)
+        {
+            using var c = Connect();
+            var s = c.GetStream();
+            var b = System.Text.Encoding.ASCII.GetBytes(command + "\n");
+            s.Write(b, 0, b.Length);
+            return new StreamReader(s).ReadLine();
+        }
+
+        /// <summary>Waits for rigctld's end: its SIGCHLD would break off the next test's open.</summary>
+        public void Dispose() { _relay.Stop(); _daemon.Kill(); _daemon.WaitForExit(); }
     }
 }

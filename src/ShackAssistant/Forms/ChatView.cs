@@ -519,6 +519,7 @@ internal sealed class ChatView : Control
                 // The text as it was typed.
                 if (en.Text.Length > 0) Clipboard.SetText(en.Text);
             });
+            menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
             menu.Show(this, e.Location);
             return;
         }
@@ -546,6 +547,7 @@ internal sealed class ChatView : Control
                     // A swatch of the colour as the item's image.
                     var bmp = new Bitmap(16, 16);
                     using (var gg = Graphics.FromImage(bmp)) gg.Clear(swatches[i]);
+                    menu.Disposed += (_, _) => bmp.Dispose();
                     sub.DropDownItems.Add($"Colour {i + 1}", bmp,
                         (_, _) => SetColour(en.Call, idx));
                 }
@@ -557,6 +559,7 @@ internal sealed class ChatView : Control
                 // Emojis copy as the character a paste target expects, not as [name].
                 if (en.Text.Length > 0) Clipboard.SetText(BleepsEmoji.Render(en.Text));
             });
+            menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
             menu.Show(this, e.Location);
         }
     }

@@ -16,7 +16,7 @@ namespace ShackAssistant.Helpers
         public static string ConfigFile => Path.Combine(Folder, "bleeps.ini");
 
         /// <summary>
-        /// Set only when a value actually changes, and cleared by Save.
+        /// Set only when a value actually changes, and cleared by Save; set again when saving fails.
         /// </summary>
         public bool Dirty { get; private set; }
 
@@ -142,7 +142,7 @@ namespace ShackAssistant.Helpers
                 // old file in place.
                 File.Move(tmp, ConfigFile, true);
             }
-            catch (Exception ex) { Bleeps.Log.Warn("Saving the settings: " + ex.Message); }
+            catch (Exception ex) { Dirty = true; Bleeps.Log.Warn("Saving the settings: " + ex.Message); }
         }
     }
 

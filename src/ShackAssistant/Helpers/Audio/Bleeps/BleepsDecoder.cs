@@ -120,7 +120,7 @@ public sealed class BleepsDecoder
                 for (double e = -1; e <= 1 + 1e-9; e += 0.5)
                     for (int m = -2; m <= 2; ++m)
                     {
-                        double at = _segStart + j * _per + m * j / 48.0;
+                        double at = _segStart + j * _per + m;
                         double s = _bb.Fit(at, _sp.CostasEnd, 8, _df + e, _per);
                         if (s > endBest) { endBest = s; ep = j; ef = e; eE = m; }
                     }

@@ -115,7 +115,7 @@ public sealed class BleepsReceiver : IAudioHistory
 
     private void StepAll(bool final)
         {
-        var live = _all.Where(m => !m.Finished).ToList();
+        List<Message> live; lock (_sync) live = _all.Where(m => !m.Finished).ToList();
         foreach (var m in live) m.Decoder.Extend(this, final);
         var ready = live.Where(m => m.Decoder.Ready(final)).ToList();
         int n = ThreadsInUse;
@@ -156,7 +156,7 @@ public sealed class BleepsReceiver : IAudioHistory
     /// <summary>
     /// Both speeds can decode the same transmission when it is loud enough, the later one covered by a live earlier one is dropped.
     /// </summary>
-    private bool Covered(Message late) { foreach (var b in _all) if (!ReferenceEquals(b, late) && !b.Late && b.Call != null && Overlap(b.CenterHz, b.Speed, late.CenterHz, late.Speed) && b.StartSample <= late.Decoder.LastHeard && b.Decoder.LastHeard + 60L * b.Speed.SamplesPerSymbol >= late.StartSample) return true; return false; }
+    private bool Covered(Message late) { lock (_sync) foreach (var b in _all) if (!ReferenceEquals(b, late) && !b.Late && b.Call != null && Overlap(b.CenterHz, b.Speed, late.CenterHz, late.Speed) && b.StartSample <= late.Decoder.LastHeard && b.Decoder.LastHeard + 60L * b.Speed.SamplesPerSymbol >= late.StartSample) return true; return false; }
 
     public static bool Readable(string s)
         {
@@ -241,8 +241,8 @@ public sealed class BleepsReceiver : IAudioHistory
             {
             // This is the latest start frame whose whole leader lies in frames already computed.
             long last = se.NextFrame - 4L * bits - 1;
-            // up to 120 start frames are done at a time
-            long first = Math.Max(late ? se.SearchedLate : se.SearchedStart, last - 120);
+            // every start frame not yet searched, however many one Feed brought
+            long first = late ? se.SearchedLate : se.SearchedStart;
             if (last < first) continue;
             var hits = new ConcurrentBag<(long, int, double)>();
             // At least 10 of 12 symbols must vote for late candidates and 9 of 12 for early ones.
@@ -299,7 +299,7 @@ public sealed class BleepsReceiver : IAudioHistory
     private bool Busy(BleepsSpeed sp, double f0, long start, bool late)
         {
         double center = f0 + sp.CenterOffset;
-        foreach (var m in _all)
+        lock (_sync) foreach (var m in _all)
             {
             // Same speed and kind, centre within 10 Hz, and start within one symbol means the same
             // candidate found again.
