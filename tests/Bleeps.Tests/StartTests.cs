@@ -16,10 +16,11 @@ public class StartTests
     public void MenusOpenTheChatLogFolderAndShowAbout()
     {
         TestEnv.Init();
-        // explorer.exe as the menu starts it, found through PATH: here it notes the folder it got.
+        // explorer.exe as the menu starts it, found through PATH: here it notes the folder it got
+        // (written whole before it appears, so it is never read half written).
         string bin = Path.Combine(TestEnv.Home, "bin"), seen = Path.Combine(bin, "seen");
         Directory.CreateDirectory(bin);
-        File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\necho \"$@\" > " + seen + "\n");
+        File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\necho \"$@\" > " + seen + ".tmp && mv " + seen + ".tmp " + seen + "\n");
         Process.Start("chmod", "+x " + Path.Combine(bin, "explorer.exe")).WaitForExit();
         Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
         using var form = new MainForm();
