@@ -152,7 +152,7 @@ public class RigTests
             return new StreamReader(s).ReadLine();
         }
 
-        /// <summary>Waits for rigctld's end: its SIGCHLD would break off the next test's open.</summary>
+        /// <summary>Waits for rigctld's end, so none outlives its test.</summary>
         public void Dispose() { _relay.Stop(); _daemon.Kill(); _daemon.WaitForExit(); }
     }
 }
