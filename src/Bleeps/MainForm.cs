@@ -297,7 +297,7 @@ sealed partial class MainForm : Form
     {
         _rigState = s;
 
-        bool configured = RigConfig.Load(_settings).Model != 0;         // Hamlib: "None" = no CAT
+        bool configured = RigConfig.Load(_settings).Model != RigConfig.NoRig;         // Hamlib: "None" = no CAT
         bool known      = s.Connected && s.Hz > 0;
 
         _dial.Text = known ? BleepsFrequencies.FormatDial(s.Hz) : configured ? "-- . --- ---" : "no CAT";
@@ -314,7 +314,7 @@ sealed partial class MainForm : Form
     private void Tune(double mhz)
     {
         if (_tx.IsRunning) { _panel.SetStatus("Not while sending"); return; }
-        if (_rig == null || RigConfig.Load(_settings).Model == 0)
+        if (_rig == null || RigConfig.Load(_settings).Model == RigConfig.NoRig)
         {
             _panel.SetStatus("No radio (CAT) set: tune to " + BleepsFrequencies.FormatMHz(mhz) + " MHz by hand");
             return;

@@ -31,7 +31,7 @@ public sealed class RigConfig
 
     /// A network model's Port is its host:port, not a device: nothing to pick
     /// from a discovery list and nothing to identify with \dump_caps.
-    public static bool IsNetworkModel(int model) => model is 2 or 4; // NET rigctl, flrig
+    public static bool IsNetworkModel(int model) => model is HamlibNative.ModelNetRigCtl or 4; // NET rigctl, flrig
 
     /// <summary>
     /// The CI-V address this radio's backend would take anyway, as two hex
@@ -41,7 +41,7 @@ public sealed class RigConfig
     /// </summary>
     public static string DefaultCivAddress(int model)
     {
-        if (model == 0 || IsNetworkModel(model) || !HamlibNative.IsAvailable) return "";
+        if (model == NoRig || IsNetworkModel(model) || !HamlibNative.IsAvailable) return "";
         // Every result is cached, empty ones included, so a model that failed once is not asked
         // again. Under concurrent calls the factory may still run more than once for the same
         // model.

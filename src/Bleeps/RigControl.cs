@@ -26,7 +26,7 @@ public sealed class RigControl : IDisposable {
 	public RigControl(RigConfig cfg) => _cfg = cfg;
 
 	/// <summary>What we are trying to open; model 0 means no radio.</summary>
-	public string Describe() => _cfg.Model == 0
+	public string Describe() => _cfg.Model == RigConfig.NoRig
 		? "no radio"
 		: (HamlibNative.RigModels.FirstOrDefault(r => r.Model == _cfg.Model)?.Name ?? "model " + _cfg.Model) + " on " + _cfg.Port;
 
@@ -39,13 +39,12 @@ public sealed class RigControl : IDisposable {
 
 	public void SetFrequency(double hz) => _queue.TryAdd(() => {
 		// In satellite mode the rig is never tuned from here.
-		if(_rig == IntPtr.Zero || _cfg.Model == 0 || _satMode) return;
+		if(_rig == IntPtr.Zero || _cfg.Model == RigConfig.NoRig || _satMode) return;
 		int e = HamlibNative.rig_set_freq(_rig, HamlibNative.RIG_VFO_CURR, hz);
 		if(e != 0) Log.Warn("rig_set_freq " + hz.ToString("0") + ": " + HamlibNative.ErrorText(e));
 		// Only USB and Data change the mode; any other setting leaves it as it is.
 		ulong m = _cfg.RigMode switch { "USB" => HamlibNative.RIG_MODE_USB, "Data" => HamlibNative.RIG_MODE_PKTUSB, _ => 0UL };
-		// -1 asks Hamlib to leave the passband unchanged.
-		if(m != 0) { e = HamlibNative.rig_set_mode(_rig, HamlibNative.RIG_VFO_CURR, m, -1); if(e != 0) Log.Warn("rig_set_mode " + _cfg.RigMode + ": " + HamlibNative.ErrorText(e)); }
+		if(m != 0) { e = HamlibNative.rig_set_mode(_rig, HamlibNative.RIG_VFO_CURR, m, HamlibNative.RIG_PASSBAND_NOCHANGE); if(e != 0) Log.Warn("rig_set_mode " + _cfg.RigMode + ": " + HamlibNative.ErrorText(e)); }
 		// Reads back at once, so the new frequency is published without waiting for the next poll.
 		Poll();
 	});
@@ -94,7 +93,7 @@ public sealed class RigControl : IDisposable {
 				// A command goes before a poll, and after one the loop comes straight back for the
 				// next queued command.
 				if(_queue.TryTake(out var act, Math.Min(wait, 250))) { try { act(); } catch(Exception ex) { Log.Exception("Hamlib command", ex); } continue; }
-				if(_rig != IntPtr.Zero && _cfg.Model != 0 && DateTime.UtcNow >= nextPoll) {
+				if(_rig != IntPtr.Zero && _cfg.Model != RigConfig.NoRig && DateTime.UtcNow >= nextPoll) {
 					nextPoll = DateTime.UtcNow.AddMilliseconds(_cfg.PollMs);
 					// nextPoll still moves on while keyed; only the rig read is skipped.
 					if(!_pttOn) Poll();
@@ -107,9 +106,6 @@ public sealed class RigControl : IDisposable {
 		Close();
 		_queue.Dispose();
 	}
-
-	// Hamlib's satellite-mode function flag, read with rig_get_func
-	const ulong FUNC_SAT_MODE = 0x1UL << 26;
 
 	// Satellite operation. Bleeps does not tune or split the rig: it reports
 	// MAIN and SUB side by side. Whether satellite mode is on is asked right
@@ -125,7 +121,7 @@ public sealed class RigControl : IDisposable {
 	bool AskSatMode(string when) {
 		try {
 			if(_rig == IntPtr.Zero) return false;
-			int e = HamlibNative.rig_get_func(_rig, HamlibNative.RIG_VFO_CURR, FUNC_SAT_MODE, out int on);
+			int e = HamlibNative.rig_get_func(_rig, HamlibNative.RIG_VFO_CURR, HamlibNative.RIG_FUNC_SATMODE, out int on);
 			if(e != 0) return false;
 			if(on != 0 && !_satMode) Log.Info("Satellite mode is ON (" + when + "): TX = SUB (uplink), RX = MAIN (downlink); Bleeps does not tune");
 			else if(on == 0 && _satMode) Log.Info("Satellite mode is OFF (" + when + ")");
@@ -331,9 +327,9 @@ public sealed class RigControl : IDisposable {
 	void Poll() {
 		if(_rig == IntPtr.Zero) return;
 		int e = HamlibNative.rig_get_freq(_rig, HamlibNative.RIG_VFO_CURR, out double hz);
-		// a refused read (-9) may mean satellite mode: ask once, and if it is
+		// a refused read may mean satellite mode: ask once, and if it is
 		// on, read the frequency again.
-		if(e == -9 && !_satAsked) { _satAsked = true; if(AskSatMode("a poll was refused")) e = HamlibNative.rig_get_freq(_rig, HamlibNative.RIG_VFO_CURR, out hz); }
+		if(e == HamlibNative.RIG_ERJCTED && !_satAsked) { _satAsked = true; if(AskSatMode("a poll was refused")) e = HamlibNative.rig_get_freq(_rig, HamlibNative.RIG_VFO_CURR, out hz); }
 		else if(e == 0) _satAsked = false;
 		if(e != 0) {
 			// Close zeroes the handle and nextOpen has already passed, so the loop reopens on its
@@ -389,12 +385,12 @@ public sealed class RigControl : IDisposable {
 	bool Open() {
 		// With no radio, model 1 is opened only to have a handle for RTS/DTR PTT; no port or
 		// serial setting is applied to it.
-		int model = _cfg.Model == 0 ? 1 : _cfg.Model;
+		int model = _cfg.Model == RigConfig.NoRig ? HamlibNative.ModelDummy : _cfg.Model;
 		_rig = HamlibNative.rig_init(model);
 		if(_rig == IntPtr.Zero) { Publish(new RigState(false, 0, "", $"Hamlib does not know model {model}")); return false; }
 		// A port with ':' in it is taken as host:port, and no serial settings are given to it.
-		bool serial = _cfg.Model != 0 && !RigConfig.IsNetworkModel(_cfg.Model) && !_cfg.Port.Contains(':');
-		if(_cfg.Model != 0) {
+		bool serial = _cfg.Model != RigConfig.NoRig && !RigConfig.IsNetworkModel(_cfg.Model) && !_cfg.Port.Contains(':');
+		if(_cfg.Model != RigConfig.NoRig) {
 			Conf(_rig, "rig_pathname", PortPath(_cfg.Port));
 			if(serial) {
 				Conf(_rig, "serial_speed", _cfg.Baud.ToString(System.Globalization.CultureInfo.InvariantCulture));
@@ -432,8 +428,8 @@ public sealed class RigControl : IDisposable {
 		try { HamlibNative.rig_set_cache_timeout_ms(_rig, 0, 0); } catch(EntryPointNotFoundException) { }
 		// Per-radio state starts over on every open, so each warning appears once per connection.
 		_fails = 0; _satWarned = _satAsked = _satMode = false; _satSubHz = _satMainHz = 0; _nextOther = DateTime.MinValue; _civEcho = false;
-		if(_cfg.Model != 0) { _civAddr = CivAddressOf(); AskSatMode("after rig_open"); }
-		if(_cfg.Model == 0) Publish(new RigState(false, 0, "", "No radio, PTT on " + _cfg.Ptt));
+		if(_cfg.Model != RigConfig.NoRig) { _civAddr = CivAddressOf(); AskSatMode("after rig_open"); }
+		if(_cfg.Model == RigConfig.NoRig) Publish(new RigState(false, 0, "", "No radio, PTT on " + _cfg.Ptt));
 		else Poll();
 		return true;
 	}

@@ -359,13 +359,13 @@ namespace ShackAssistant.Helpers
                 GC.KeepAlive(cb);
                 // The simulator and FLRig are always offered, even if the
                 // enumeration missed them.
-                foreach (var special in new[] { new RigEntry(1, "Hamlib Dummy (no hardware)"),
+                foreach (var special in new[] { new RigEntry(ModelDummy, "Hamlib Dummy (no hardware)"),
                                                 new RigEntry(4, "FLRig (FLRig CAT server)") })
                     if (!list.Any(r => r.Model == special.Model)) list.Add(special);
                 // Real rigs by name first, then the dummy, network and FLRig options by ID.
-                var all = list.Where(r => !(r.Model is 1 or 2 or 4))
+                var all = list.Where(r => !(r.Model is ModelDummy or ModelNetRigCtl or 4))
                               .OrderBy(r => r.Name, StringComparer.OrdinalIgnoreCase)
-                              .Concat(list.Where(r => r.Model is 1 or 2 or 4).OrderBy(r => r.Model))
+                              .Concat(list.Where(r => r.Model is ModelDummy or ModelNetRigCtl or 4).OrderBy(r => r.Model))
                               .ToArray();
                 return all.Length > 0 ? all : FallbackRigModels;
             }
