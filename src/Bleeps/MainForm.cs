@@ -545,7 +545,7 @@ sealed partial class MainForm : Form
                 Id = rec.Id, Utc = rec.Utc, Call = m.Call, Text = m.Text,
                 Complete = m.Complete, Finished = m.Finished, Late = m.Late,
                 Hz = m.CenterHz, SnrDb = m.SnrDb, Speed = m.Speed.Name,
-                Length = TimeSpan.FromSeconds(Math.Max(0, m.Decoder.LastHeard - m.StartSample) / 48000.0)
+                Length = TimeSpan.FromSeconds(Math.Max(0, m.Decoder.LastHeard - m.StartSample) / (double)BleepsCode.SampleRate)
             };
 
             if (key != rec.Last) changed.Add(e);
@@ -682,7 +682,7 @@ sealed partial class MainForm : Form
         catch (ArgumentException ex) { _panel.SetStatus("Cannot send: " + ex.Message); return; }
 
         int outCard = Math.Clamp(_settings.GetInt("audio", "output"), 0, outputs.Count - 1);
-        double seconds = pcm.Length / 48000.0;
+        double seconds = pcm.Length / (double)BleepsCode.SampleRate;
         _tx.Volume = DriveGain;
         _panel.SetSending(true);
 
@@ -776,7 +776,7 @@ sealed partial class MainForm : Form
         Link("https://www.chat-radio.example");
         Link("https://obtavan.nl");
         Line("\nThe same Bleeps as in ShackAssistant (protocol version 0).\n" + rig);
-        Line("Emoji graphics: Twemoji by Twitter, Inc and other contributors, CC-BY 4.0");
+        Line(BleepsEmoji.Credit);
 
         var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Anchor = AnchorStyles.Right, AutoSize = true };
         col.Controls.Add(ok);

@@ -50,7 +50,7 @@ static class Program
         AppDomain.CurrentDomain.UnhandledException +=
             (_, e) => Log.Exception("Unhandled", e.ExceptionObject as Exception ?? new Exception("?"));
 
-        Log.Info("Bleeps v1.0.21 starting" + (Instance.Name.Length > 0 ? $" as '{Instance.Name}' (--rig)" : ""));
+        Log.Info("Bleeps " + MainForm.Version + " starting" + (Instance.Name.Length > 0 ? $" as '{Instance.Name}' (--rig)" : ""));
 
         // Shown straight away; the window opens behind it and takes over once
         // it has had a moment, so the user never stares at a blank screen.

@@ -46,8 +46,8 @@ public sealed class BbStream(long start, double centerHz, BleepsSpeed? speed = n
     public void Extend(IAudioHistory audio, bool final = false)
     {
         float[] h1, h2; double dw, cw, sw; long e;
-        lock (_tables) { h1 = _h1 ??= Lowpass(L1, 300, 48000); var c = Speed == BleepsSpeed.Fast ? CutHzFast : CutHz; if (!_h2.TryGetValue(c, out h2!)) _h2[c] = h2 = Lowpass(L2, c, 2000); }
-        dw = 2 * Math.PI * CenterHz / 48000; cw = Math.Cos(dw); sw = -Math.Sin(dw);
+        lock (_tables) { h1 = _h1 ??= Lowpass(L1, 300, BleepsCode.SampleRate); var c = Speed == BleepsSpeed.Fast ? CutHzFast : CutHz; if (!_h2.TryGetValue(c, out h2!)) _h2[c] = h2 = Lowpass(L2, c, BleepsCode.SampleRate / D1); }
+        dw = 2 * Math.PI * CenterHz / BleepsCode.SampleRate; cw = Math.Cos(dw); sw = -Math.Sin(dw);
         e = final ? audio.End + L1 + L2 * D1 : audio.End;
         for (long o; (o = Start + _r1.Count * D1) + L1 / 2 < e;)
         {
@@ -61,9 +61,9 @@ public sealed class BbStream(long start, double centerHz, BleepsSpeed? speed = n
             }
             _r1.Add((float)si); _i1.Add((float)sq);
         }
-        for (int n; (n = Re.Count) * 4 + L2 / 2 < _r1.Count;)
+        for (int n; (n = Re.Count) * D2 + L2 / 2 < _r1.Count;)
         {
-            double si = 0, sq = 0; int o = n * 4 - 200;
+            double si = 0, sq = 0; int o = n * D2 - L2 / 2;
             for (int i = 0; i < L2; ++i)
             {
                 int j = o + i;

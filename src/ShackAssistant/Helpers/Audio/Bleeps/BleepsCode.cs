@@ -61,7 +61,7 @@ public static class BleepsCode
         foreach (var ch in chars)
             rank.Add( (byte)ch );
         // EOT takes rank 95, which falls among the 10-bit words.
-        rank.Add( 4 );            // EOT
+        rank.Add( Eot );
         rank.Add( 195 );         // common UTF-8 lead bytes
         rank.Add( 226 );
         rank.Add( 10 );           // LF
@@ -199,7 +199,7 @@ public static class BleepsCode
             throw new ArgumentException( $"at most {MaxTextBytes} bytes of text ({utf.Length})" );
         // A byte 4 inside the text would be read as the end marker and would cut the message
         // short.
-        if (utf.Contains( (byte)4 ))
+        if (utf.Contains( Eot ))
             throw new ArgumentException( "the text contains character 4 (end of message)" );
 
         var bits = new List<byte>();
@@ -222,7 +222,7 @@ public static class BleepsCode
         }
         // The reader stops after this word's two zeros and reads the CRC from there, so nothing
         // may come between the marker and the CRC.
-        var eot = Varicode[4];      // EOT
+        var eot = Varicode[Eot];
         foreach (var c2 in eot)
             bits.Add( (byte)(c2 - '0') );
         bits.Add( 0 );
@@ -575,7 +575,7 @@ public static class BleepsCode
                 // first word are skipped. Words over 12 bits never match.
                 if (_fromWord.TryGetValue( w.ToString(), out var b ))
                 {
-                    if (b == 4)
+                    if (b == Eot)
                         return (outp, i + 1);
                     outp.Add( b );
                 }

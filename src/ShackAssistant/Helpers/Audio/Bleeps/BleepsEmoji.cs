@@ -182,7 +182,7 @@ public static class BleepsEmoji
     {
         px = Math.Clamp(px, 8, 144);
         // Stripping U+FE0F makes "❤️" and "❤" share one cache entry and one resource.
-        string key = emoji.Replace("\uFE0F", "");
+        string key = emoji.Replace(Vs16, "");
         // The cache is a plain Dictionary, so every read and write stays inside this lock.
         lock (_pics)
         {

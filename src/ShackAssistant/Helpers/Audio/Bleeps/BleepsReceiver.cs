@@ -9,7 +9,7 @@ public sealed class BleepsReceiver : IAudioHistory
     /// <summary>
     /// Nfft zero-pads the frame. For example, 4096 points give bins of 11.72 Hz.
     /// </summary>
-    private sealed class Search { public required BleepsSpeed Sp; public readonly Dictionary<long, float[]> Frames = new(); public long NextFrame; public long SearchedStart, SearchedLate; public int Fn => Sp.SamplesPerSymbol; public int Hop => Fn / 4; public int Nfft => Fn <= 2048 ? 4096 : 8192; public double BinHz => 48000.0 / Nfft; }
+    private sealed class Search { public required BleepsSpeed Sp; public readonly Dictionary<long, float[]> Frames = new(); public long NextFrame; public long SearchedStart, SearchedLate; public int Fn => Sp.SamplesPerSymbol; public int Hop => Fn / 4; public int Nfft => Fn <= 2048 ? 4096 : 8192; public double BinHz => (double)BleepsCode.SampleRate / Nfft; }
     public double MinHz = 150, MaxHz = 2950; public volatile string? OwnCall; public BleepsSpeed[] Speeds = BleepsSpeed.All;
     private readonly Search[] _search; private readonly float[] _ring; private long _end; private const int Span = 52;
     private readonly List<Message> _all = new(); private readonly object _sync = new();
@@ -24,7 +24,7 @@ public sealed class BleepsReceiver : IAudioHistory
     /// At 60 seconds the ring holds 2,880,000 samples. Older samples read as zero.
     /// </summary>
     public BleepsReceiver(double seconds = 60)
-        { _ring = new float[(int)(seconds * 48000)]; _search = Speeds.Select(s => new Search { Sp = s }).ToArray(); }
+        { _ring = new float[(int)(seconds * BleepsCode.SampleRate)]; _search = Speeds.Select(s => new Search { Sp = s }).ToArray(); }
 
     public long Begin => Math.Max(0, _end - _ring.Length);
     public long End => _end;
@@ -69,7 +69,7 @@ public sealed class BleepsReceiver : IAudioHistory
     public void Forget(double seconds)
         {
         // The cut is in samples at 48 kHz.
-        long cut = _end - (long)(seconds * 48000);
+        long cut = _end - (long)(seconds * BleepsCode.SampleRate);
         lock (_sync) _all.RemoveAll(m => m.Finished && m.Decoder.LastHeard < cut);
         }
 

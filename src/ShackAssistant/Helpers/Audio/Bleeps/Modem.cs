@@ -76,7 +76,7 @@ public static class BleepsModem
                 a *= 0.5 - 0.5 * Math.Cos(Math.PI * (freq.Length - j - 0.5) / ramp);
             i[j] = (float)(a * Math.Cos(phase));
             q[j] = (float)(a * Math.Sin(phase));
-            phase += 2 * Math.PI * freq[j] / 48000.0;
+            phase += 2 * Math.PI * freq[j] / BleepsCode.SampleRate;
             if (phase > Math.PI) phase -= 2 * Math.PI;
         }
         return (i, q);
