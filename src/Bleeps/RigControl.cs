@@ -219,15 +219,15 @@ public sealed class RigControl : IDisposable {
 		// answerLen counts the whole answer frame: 6 for an FB/FA (FE FE E0 rig FB FD), 11 for a
 		// 03 frequency read.
 		SendRawRead(ask, answer, _civEcho ? ask.Length + answerLen : 0);
-		byte[] cnt = AnswerIn(answer, _civAddr, body[0]);
-		if(cnt == null && answer.Count >= ask.Length && answer.Take(ask.Length).SequenceEqual(ask)) {
+		byte[] inner = AnswerIn(answer, _civAddr, body[0]);
+		if(inner == null && answer.Count >= ask.Length && answer.Take(ask.Length).SequenceEqual(ask)) {
 			if(!_civEcho) Log.Info("CI-V: the bus echoes our frames - reading echo + answer in one go from now on");
 			_civEcho = true;
 			answer.Clear();
 			SendRawRead(ask, answer, ask.Length + answerLen);
-			cnt = AnswerIn(answer, _civAddr, body[0]);
+			inner = AnswerIn(answer, _civAddr, body[0]);
 		}
-		return cnt;
+		return inner;
 	}
 
 	/// <summary>The FE FE &lt;PcAddr&gt; &lt;rigAddr&gt; answer among the received

@@ -13,7 +13,7 @@ public sealed class BleepsDecoder
 {
     public int Confirmed => _confirmed;
     private readonly BbStream _bb;
-    private readonly int _s0, _ss;
+    private readonly int _startLag, _lagSlack;
     private readonly double _freqSlack;
     private readonly int _branches;
     private readonly int _step;
@@ -36,8 +36,8 @@ public sealed class BleepsDecoder
         long first = Math.Max(0, approxStart - (long)Math.Ceiling(startSlack * _sp.SamplesPerSymbol));
         _bb = new(first, approxF0 + 1.5 * _sp.ToneSpacing, _sp);
         _per = _bb.PerSymbol;
-        _s0 = (int)((approxStart - first) / BbStream.Decim);
-        _ss = (int)Math.Ceiling(startSlack * _bb.PerSymbol);
+        _startLag = (int)((approxStart - first) / BbStream.Decim);
+        _lagSlack = (int)Math.Ceiling(startSlack * _bb.PerSymbol);
         _freqSlack = freqSlack;
         _branches = branches <= 0 ? _sp.IlBranches : branches;
         _step = step <= 0 ? _sp.IlStep : step;
@@ -58,7 +58,7 @@ public sealed class BleepsDecoder
 
     public enum State { Acquiring, Reading, Done, Failed }
 
-    private int AcquireNeed => _s0 + _ss + (Late ? 108 : 12) * _bb.PerSymbol + 2;
+    private int AcquireNeed => _startLag + _lagSlack + (Late ? 108 : 12) * _bb.PerSymbol + 2;
     /// <summary>
     /// Searches every half-hertz frequency step within the slack and every lag within the start
     /// slack for the best fit of the opening Costas pattern, then refines the frequency at that lag.
@@ -67,9 +67,9 @@ public sealed class BleepsDecoder
     {
         if (_bb.Length < AcquireNeed) { if (final) Now = State.Failed; return false; }
         int n = Late ? 13 : 1;
-        double best = -1, freqAt = 0; int lag0 = _s0;
+        double best = -1, freqAt = 0; int lag0 = _startLag;
         for (double f = -_freqSlack; f <= _freqSlack + 1e-9; f += 0.5)
-            for (int lag = Math.Max(0, _s0 - _ss); lag <= _s0 + _ss; ++lag)
+            for (int lag = Math.Max(0, _startLag - _lagSlack); lag <= _startLag + _lagSlack; ++lag)
             {
                 double s = _bb.Fit(lag, _sp.Costas, 12, f, _bb.PerSymbol, n);
                 if (s > best) { best = s; lag0 = lag; freqAt = f; }
@@ -107,7 +107,7 @@ public sealed class BleepsDecoder
         int hop = (int)Math.Ceiling(56 * _per) + 8 + _bb.PerSymbol;
         if (_segStart + hop > _bb.Length && !final) return false;
         if (++_segs > _maxSegs) { Now = State.Done; return false; }
-        double endBest = -1, ef = 0, eE = 0; int ep = -1;
+        double endBest = -1, ef = 0, em = 0; int ep = -1;
         for (int j = 1; j <= 48; ++j)
         {
             double s = _bb.Fit(_segStart + j * _per, _sp.CostasEnd, 8, _df, _per);
@@ -122,7 +122,7 @@ public sealed class BleepsDecoder
                     {
                         double at = _segStart + j * _per + m;
                         double s = _bb.Fit(at, _sp.CostasEnd, 8, _df + e, _per);
-                        if (s > endBest) { endBest = s; ep = j; ef = e; eE = m; }
+                        if (s > endBest) { endBest = s; ep = j; ef = e; em = m; }
                     }
         }
         double midBest = -1, mf = 0; int mp = 0;
@@ -137,7 +137,7 @@ public sealed class BleepsDecoder
         else _lost = 0;
         if (!found && midBest >= 0.65) ++_confirmed;
         if (found && ep < 0) { Now = State.Done; return false; }
-        int cnt = found ? ep : 48; double df2 = found ? ef : mf, lo = found ? eE * 48 / Math.Max(1, ep) : mp;
+        int cnt = found ? ep : 48; double df2 = found ? ef : mf, lo = found ? em * 48 / Math.Max(1, ep) : mp;
         for (int k = 0; k < cnt; ++k)
         {
             double f = (k + 0.5) / 48, at = _segStart + k * _per + lo * f, dr = _df + df2 * f;
@@ -146,16 +146,16 @@ public sealed class BleepsDecoder
         // Header check once per packet, as soon as enough symbols are in
         if (!Late && !_headerOk && _soft.Count >= HeaderSymbols)
         {
-            (string?, int) ok = BleepsCode.ParseHeader(BleepsCode.Viterbi(
+            var ok = BleepsCode.ParseHeader(BleepsCode.Viterbi(
                 BleepsCode.Deinterleave(BleepsCode.SoftBits(_soft.Take(HeaderSymbols).ToList()), _branches, _step), false));
-            if (ok.Item1 == null)
+            if (ok.Call == null)
             {
                 if (_confirmed >= 2) Late = true;
                 else { Now = State.Failed; return false; }
             }
             _headerOk = true;
         }
-        if (found) { Measure(_segStart + ep * _per + eE, _sp.CostasEnd, 8, _df + ef); EndSeen = true; Now = State.Done; return false; }
+        if (found) { Measure(_segStart + ep * _per + em, _sp.CostasEnd, 8, _df + ef); EndSeen = true; Now = State.Done; return false; }
         Measure(_segStart + 48 * _per + mp, _sp.Costas, 4, _df + mf); _per += 0.5 * mp / Span; _df += 0.5 * mf;
         _segStart += Span * _per + mp;
         FreqHz = _bb.CenterHz + _df - 1.5 * _sp.ToneSpacing;

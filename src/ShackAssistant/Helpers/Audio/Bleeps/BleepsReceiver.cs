@@ -173,7 +173,7 @@ public sealed class BleepsReceiver : IAudioHistory
     /// </summary>
     public static double Threshold = 0.45;
 
-    private (float[] P, float[] phase) FramePair(Search se, long f)
+    private (float[] P, float[] next) FramePair(Search se, long f)
         {
         int n = se.Nfft; var rr = new float[n]; var ii = new float[n]; long s0 = f * se.Hop, s1 = (f + 1) * se.Hop;
         for (int i = 0; i < se.Fn; i++) { rr[i] = this[s0 + i]; ii[i] = this[s1 + i]; }
@@ -181,7 +181,7 @@ public sealed class BleepsReceiver : IAudioHistory
         // The upper bin reaches four tone spacings plus 8 bins above MaxHz, so every tone of a
         // candidate near MaxHz is in the array.
         int lo = (int)(MinHz / se.BinHz); int hiB = (int)((MaxHz + 4 * se.Sp.ToneSpacing) / se.BinHz) + 8;
-        var P = new float[hiB + 1]; var phi = new float[hiB + 1];
+        var P = new float[hiB + 1]; var next = new float[hiB + 1];
         for (int k = lo; k <= hiB && k < n / 2; k++)
             {
             // The two spectra are separated by conjugate symmetry: X = (Z[k] + conj Z[n-k]) / 2
@@ -189,9 +189,9 @@ public sealed class BleepsReceiver : IAudioHistory
             // array returned is the power of frame f + 1.
             int km = (n - k) % n; float ar = rr[k], ai = ii[k], br = rr[km], bi = -ii[km];
             float Xr = (ar + br) / 2, Xi = (ai + bi) / 2, Dr = (ai - bi) / 2, Di = -(ar - br) / 2;
-            P[k] = Xr * Xr + Xi * Xi; phi[k] = Dr * Dr + Di * Di;
+            P[k] = Xr * Xr + Xi * Xi; next[k] = Dr * Dr + Di * Di;
             }
-        return (P, phi);
+        return (P, next);
         }
 
     private float[] Frame(Search se, long f)
@@ -234,13 +234,13 @@ public sealed class BleepsReceiver : IAudioHistory
         double tpb = se.Sp.ToneSpacing / se.BinHz;
         int lo = (int)(MinHz / se.BinHz), hi = (int)(MaxHz / se.BinHz);
         int workers = ThreadsInUse;
-        // The bit counts are the leader spans in symbols: 12 consecutive symbols, or 104 + 4 = 108
-        // symbols when the blocks are 52 apart.
-        var kinds = new[] { (late: false, spacing: 1, bits: 12), (late: true, spacing: 13, bits: 108) };
-        foreach (var (late, spacing, bits) in kinds)
+        // The leader spans in symbols: 12 consecutive symbols, or 104 + 4 = 108 symbols when the
+        // blocks are 52 apart.
+        var kinds = new[] { (late: false, spacing: 1, symbols: 12), (late: true, spacing: 13, symbols: 108) };
+        foreach (var (late, spacing, symbols) in kinds)
             {
             // This is the latest start frame whose whole leader lies in frames already computed.
-            long last = se.NextFrame - 4L * bits - 1;
+            long last = se.NextFrame - 4L * symbols - 1;
             // every start frame not yet searched, however many one Feed brought
             long first = late ? se.SearchedLate : se.SearchedStart;
             if (last < first) continue;
