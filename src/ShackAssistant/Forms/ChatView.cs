@@ -283,8 +283,8 @@ internal sealed class ChatView : Control
     int Measure(string s)
     {
         var w = 0;
-        foreach (var (seg, emoji) in Helpers.Audio.Bleeps.BleepsEmoji.Segments(s))
-            w += emoji && Helpers.Audio.Bleeps.BleepsEmoji.Picture(seg, EmojiPx) != null
+        foreach (var (seg, emoji) in BleepsEmoji.Segments(s))
+            w += emoji && BleepsEmoji.Picture(seg, EmojiPx) != null
                  ? EmojiPx + 2
                  : TextRenderer.MeasureText(seg, _font, Size.Empty,
                      TextFormatFlags.NoPadding).Width;
@@ -422,9 +422,8 @@ internal sealed class ChatView : Control
             // stops at the first row below it.
             if (y + lh < 0) continue;
             if (y > ClientSize.Height) break;
-            Color col;
             // Our own transmissions sit in one neutral shade; the rest gets a colour per station.
-            col = e.Mine ? (dark ? OwnDark : OwnLight) : ColourOf(e.Call);
+            Color col = e.Mine ? (dark ? OwnDark : OwnLight) : ColourOf(e.Call);
             // The mono setting also overrides the grey used for our own lines.
             if (_mono) col = dark ? Color.Gainsboro : Color.Black;   // forget the per-station colours
             if (e.Waiting > 0)

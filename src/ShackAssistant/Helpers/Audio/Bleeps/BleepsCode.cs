@@ -54,7 +54,7 @@ public static class BleepsCode
     {
         // Each byte must appear exactly once and there must be 256 entries in all, or
         // BuildVaricode leaves some byte without a word.
-        var rank = new System.Collections.Generic.List<byte>();
+        var rank = new List<byte>();
         // These 95 characters cover printable ASCII from space to '~', so all of them rank before
         // EOT.
         const string chars = " etaoinsrhldcumfpgwybvkxjqz.,ETAOINSRHLDCUMFPGWYBVKXJQZ0123456789?!'-/:;()\"@#&+=*%$_<>[]{}|\\~^`";
@@ -79,7 +79,7 @@ public static class BleepsCode
     /// </summary>
     static string[] BuildVaricode()
     {
-        var words = new System.Collections.Generic.List<string>();
+        var words = new List<string>();
         // The number of words of each length follows the Fibonacci numbers (1, 1, 2, 3, 5, ...).
         // So 232 words fit in 11 bits, and the last 24 ranks get 12-bit words.
         for (int len = 1; words.Count < 256; ++len)
@@ -88,7 +88,7 @@ public static class BleepsCode
             {
                 // Counting x upward yields each length's words in value order. The first words are
                 // "1", "11", "101" and "111", so space gets "1" and 'e' gets "11".
-                var w = System.Convert.ToString( x, 2 ).PadLeft( len, '0' );
+                var w = Convert.ToString( x, 2 ).PadLeft( len, '0' );
                 if (w[0] == '1' && w[^1] == '1' && !w.Contains( "00" ))
                     words.Add( w );
             }

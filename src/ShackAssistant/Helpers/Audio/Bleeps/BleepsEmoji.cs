@@ -169,7 +169,7 @@ public static class BleepsEmoji
     public static string FileOf(string emoji)
         => string.Join("-", Elements(emoji).SelectMany(EnumerateRunes).Where(r => r.Value != 0xFE0F).Select(r => r.Value.ToString("x"))) + ".png";
 
-    static IEnumerable<System.Text.Rune> EnumerateRunes(string s)
+    static IEnumerable<Rune> EnumerateRunes(string s)
     {
         foreach (var rune in s.EnumerateRunes()) yield return rune;
     }

@@ -40,7 +40,7 @@ public static class BleepsModem
         double[] freq = new double[len];
         for (int i = 0; i < len; ++i)
         {
-            double x = (i + 0.5) / (double)s - 0.5;
+            double x = (i + 0.5) / s - 0.5;
             int lo = (int)Math.Floor(x) - 1;
             double ph = 0;
             for (int k = lo; k <= lo + 3; ++k)
