@@ -404,9 +404,10 @@ sealed partial class MainForm : Form
         {
             if (WaveIn.Devices().Count == 0) { _stAudio.Text = "No audio input"; return; }
             int card = Math.Clamp(_settings.GetInt("audio", "input"), 0, WaveIn.Devices().Count - 1);
-            _capture = new WaveIn(card);
+            var capture = _capture = new WaveIn(card);
             _capture.SamplesAvailable += OnSamples;
-            _capture.Failed += m => BeginInvoke( new Action(() => { _capture?.Dispose(); _capture = null; _stAudio.Text = "Audio: " + m; }));
+            // A failure reported by a capture that StartAudio has since replaced leaves the new one alone.
+            _capture.Failed += m => BeginInvoke( new Action(() => { if (_capture != capture) return; capture.Dispose(); _capture = null; _stAudio.Text = "Audio: " + m; }));
             _capture.Start();
         }
         catch (Exception ex)
